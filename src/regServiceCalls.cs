@@ -291,6 +291,8 @@ public class RegService : IRegService
         bool bres = false;
         fileVersion = "";
         foundInGAC = false;
+        this.regLastError = "";
+        this.regDetailsText = "";
 
         try
         {
