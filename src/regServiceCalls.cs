@@ -302,26 +302,31 @@ public class RegService : IRegService
             // releases the file. Loading it into this domain would keep it locked until the
             // process ends.
             AppDomain tempDomain = AppDomain.CreateDomain("tempDomain", null, setup);
-            // CodeBase is a file URI. This adds the directory of this helper so the temporary
-            // domain can resolve MarshalAssemblyAccess.
-            tempDomain.AppendPrivatePath(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase));
-            tempDomain.AppendPrivatePath(AppDomain.CurrentDomain.RelativeSearchPath);
-            // The object is created in tempDomain and used here through a proxy, which is why
-            // MarshalAssemblyAccess derives from MarshalByRefObject. Its Assembly object stays in
-            // tempDomain.
-            MarshalAssemblyAccess marshalAssembly = (MarshalAssemblyAccess)tempDomain.CreateInstanceAndUnwrap(
-                Assembly.GetExecutingAssembly().FullName, "RegServiceCalls.MarshalAssemblyAccess");
-            bres = marshalAssembly.ReadFileVersion(longStrongName, out fileVersion, out foundInGAC);
-            if (!bres)
+            try
             {
-                // The error text is copied out before the unload, because the proxy cannot be used
-                // after its domain is gone.
-                this.regLastError = marshalAssembly.LastError;
-                this.regDetailsText = marshalAssembly.DetailsText;
+                // Location is a local path, unlike CodeBase, a file URI. This adds the directory of
+                // this helper so the temporary domain can resolve MarshalAssemblyAccess.
+                tempDomain.AppendPrivatePath(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
+                tempDomain.AppendPrivatePath(AppDomain.CurrentDomain.RelativeSearchPath);
+                // The object is created in tempDomain and used here through a proxy, which is why
+                // MarshalAssemblyAccess derives from MarshalByRefObject. Its Assembly object stays in
+                // tempDomain.
+                MarshalAssemblyAccess marshalAssembly = (MarshalAssemblyAccess)tempDomain.CreateInstanceAndUnwrap(
+                    Assembly.GetExecutingAssembly().FullName, "RegServiceCalls.MarshalAssemblyAccess");
+                bres = marshalAssembly.ReadFileVersion(longStrongName, out fileVersion, out foundInGAC);
+                if (!bres)
+                {
+                    // The error text is copied out before the unload, because the proxy cannot be used
+                    // after its domain is gone.
+                    this.regLastError = marshalAssembly.LastError;
+                    this.regDetailsText = marshalAssembly.DetailsText;
+                }
             }
-            // This is skipped when an exception is thrown above, in which case tempDomain stays
-            // loaded.
-            AppDomain.Unload(tempDomain);
+            finally
+            {
+                // Unloaded even when an exception is thrown above, so no domain stays loaded.
+                AppDomain.Unload(tempDomain);
+            }
         }
         catch (Exception ex)
         {
