@@ -412,7 +412,7 @@ public class MarshalAssemblyAccess : MarshalByRefObject
             char[] splitChars = { ',', '=' };
             string[] splitName = null;
 
-            splitName = longStrongName.Split(splitChars, 6 + 1);
+            splitName = longStrongName.Split(splitChars, 7);
             if (splitName.Length > 0)
                 filledAssemblyName.Name = splitName[0];
             if (splitName.Length > 2)
