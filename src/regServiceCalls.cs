@@ -143,9 +143,7 @@ public class RegService : IRegService
         try
         {
             char[] splitChars = { ',' };
-            string[] splitName = null;
-
-            splitName = strongName.Split(splitChars, 4);
+            string[] splitName = strongName.Split(splitChars, 4);
             if (splitName.Length > 0)
                 filledAssemblyName.Name = splitName[0];
             if (splitName.Length > 1)
@@ -410,9 +408,7 @@ public class MarshalAssemblyAccess : MarshalByRefObject
         try
         {
             char[] splitChars = { ',', '=' };
-            string[] splitName = null;
-
-            splitName = longStrongName.Split(splitChars, 7);
+            string[] splitName = longStrongName.Split(splitChars, 7);
             if (splitName.Length > 0)
                 filledAssemblyName.Name = splitName[0];
             if (splitName.Length > 2)
